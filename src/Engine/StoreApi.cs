@@ -67,22 +67,32 @@ public sealed class StoreApi(AppStore store)
         return (d.GetProperty("orderId").GetString()!, d.GetProperty("claimKey").GetString()!, d.GetProperty("payUrl").GetString()!);
     }
 
-    /// 결제가 닿을 때까지 두고 본다. 들어온 다짐판은 넣고 true.
-    public async Task<bool> WaitForPayment(string orderId, string key, CancellationToken ct, int seconds = 3)
+    /// 구매 창이 부르는 꼴 — 이메일을 남기고 위로 넘긴다.
+    public async Task<(string Order, string PollToken, string Checkout)> Checkout(string item, string email, CancellationToken ct)
+    {
+        store.State.BillingEmail = email;
+        return await Checkout(item);
+    }
+
+    /// 결제가 닿을 때까지 두고 본다. 들어온 다짐판은 넣고 그 본문을, 없으면 null.
+    public async Task<License.Body?> Poll(string orderId, string key, CancellationToken ct, int seconds = 3)
     {
         // At most 400 polls; at the default 3 seconds that is about 20 minutes before giving up
-        // with false.
+        // with null.
         for (var i = 0; i < 400 && !ct.IsCancellationRequested; i++)
         {
             try { await Task.Delay(TimeSpan.FromSeconds(seconds), ct); }
-            catch (OperationCanceledException) { return false; }
+            catch (OperationCanceledException) { return null; }
             try
             {
                 // A failed or unreachable poll falls to the catch below and the loop keeps going,
                 // so a brief outage does not end the wait.
                 var d = await Call($"api/claim?id={Uri.EscapeDataString(orderId)}&key={Uri.EscapeDataString(key)}");
                 if (d.GetProperty("status").GetString() == "paid")
-                    return Add(d.GetProperty("license").GetString() ?? "");
+                {
+                    var license = d.GetProperty("license").GetString() ?? "";
+                    return Add(license) ? License.Verify(license) : null;
+                }
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException)
             {
@@ -90,7 +100,7 @@ public sealed class StoreApi(AppStore store)
                 continue;
             }
         }
-        return false;
+        return null;
     }
 
     /// 결제 다음에 생긴 다짐판 + 같은 이메일의 예전 결제분까지 챙긴다.
