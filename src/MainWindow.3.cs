@@ -14,7 +14,7 @@ namespace MultiCursor.Windows;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bu
+    private sealed partial class InstallSteps
     {
         /// <summary>
         /// Rebuilds the whole installer page for the current step (0 to 3). Every step change
@@ -214,5 +214,15 @@ public sealed partial class MainWindow : Window
         public TextBlock designName = null!;
         public bv qe = null!;
         public Action<Skin>? qf;
+        public void qg(object sender, TextChangedEventArgs e){ qe.draftName=name.Text; }
+        /// <summary>
+        /// Lists every design; each opens ShowSkin over the onboarding dialog in draft mode, and qf
+        /// puts the chosen one into the draft, the preview and the design name.
+        /// </summary>
+        public void qh(){ var pr=qe.pr; qf??=skin=>{ qe.draftSkin=skin.Id; preview.Source=pr.AssetImage(System.IO.Path.Combine("Skins",skin.Id,"default.png")); designName.Text=pr.SkinName(skin); };
+            var picker=pr.Dialog(pr.T("디자인 선택","Choose design"),540); picker.Owner=qe.dialog; var wrap=new WrapPanel(); pr.DialogBody(picker).Children.Add(wrap);
+            foreach(var skin in pr.store.Skins){ var b=pr.Button("",()=>{picker.Close();pr.ShowSkin(skin,qe.dialog,qf,true);},false); b.Content=pr.Column(pr.SkinImage(skin.Id,48),pr.Text(pr.SkinName(skin),12)); b.Width=112; b.Margin=new Thickness(0,0,8,8); wrap.Children.Add(b); }
+            picker.ShowDialog(); }
+        public void qj(double value){ qe.draftSize=value; preview.Width=preview.Height=value; }
     }
 }

@@ -11,9 +11,7 @@ namespace MultiCursor.Windows;
 public sealed partial class MainWindow:Window{
  private void ShowSkin(Skin skin,Window? owner=null,Action<Skin>? choose=null,bool draftChoice=false){
   var dlg=Dialog(SkinName(skin),675);if(owner!=null)dlg.Owner=owner;dlg.SizeToContent=SizeToContent.Manual;dlg.Height=Math.Min(800,SystemParameters.WorkArea.Height-65);var b=DialogBody(dlg);b.Margin=new(25,20,25,18);var root=new DockPanel();dlg.Content=root;
-  // IndexOf returns -1 when Selected is not in S.Cursors, and that value is then passed as the
-  // starting index of the "Apply to" choice.
-  string state="default";bool accepted=false;int target=S.Cursors.IndexOf(Selected);
+  string state="default";bool accepted=false;int target=Math.Max(0,S.Cursors.IndexOf(Selected));
   string[] states={"default","pointer","active","wait"};string[] names={T("기본","Default"),T("포인터","Pointer"),T("클릭","Click"),T("대기","Wait")};
   b.Children.Add(Text(SkinName(skin),25,false,System.Windows.FontWeights.SemiBold));var meta=Text(CategoryName(skin.Category)+" · "+FormName(skin.Form),12);meta.Margin=new(0,7,0,10);b.Children.Add(meta);
   var intro=Text(SkinDescription(skin),13);intro.Margin=new(0,0,0,18);b.Children.Add(intro);
@@ -67,7 +65,7 @@ public sealed partial class MainWindow:Window{
   // The credit button is disabled while its request runs and turned back on in finally, so a
   // double click cannot spend two credits. A null result leaves the dialog open and shows
   // api.Hint.
-  if(left>0){var creditStatus=Text("",12);var use=Button(T($"크레딧으로 열기 · 남은 {left}개",$"Use a credit · {left} left"),()=>{},true);use.IsEnabled=api.Base!=null;use.Click+=async(_,_)=>{use.IsEnabled=false;creditStatus.Text=T("크레딧으로 여는 중…","Opening with credit...");try{if(await api.UseCredit(S.LicenseKey)is{} note){S.UnlockedSkins=[.. S.UnlockedSkins,skin.Id];Save();await Flush();dialog.Close();MessageBox.Show(note,Strings.Value.AppName);}else creditStatus.Text=api.Hint!;}catch(OperationCanceledException){}catch(Exception ex){creditStatus.Text=ex.Message;}finally{use.IsEnabled=api.Base!=null;}};panel.Children.Add(use);panel.Children.Add(creditStatus);}
+  if(left>0){var creditStatus=Text("",12);var use=Button(T($"크레딧으로 열기 · 남은 {left}개",$"Use a credit · {left} left"),()=>{},true);use.IsEnabled=api.Base!=null;use.Click+=async(_,_)=>{use.IsEnabled=false;creditStatus.Text=T("크레딧으로 여는 중…","Opening with credit...");try{if(await api.Redeem(skin.Id)){S.UnlockedSkins=[.. S.UnlockedSkins,skin.Id];Save();await Flush();dialog.Close();MessageBox.Show(T("크레딧으로 열었습니다.","Unlocked with a credit."),Strings.Value.AppName);}else creditStatus.Text=T("크레딧을 쓰지 못했습니다.","Could not use a credit.");}catch(OperationCanceledException){}catch(Exception ex){creditStatus.Text=ex.Message;}finally{use.IsEnabled=api.Base!=null;}};panel.Children.Add(use);panel.Children.Add(creditStatus);}
   for(int i=0;i<options.Length;i++){int n=i;var option=new RadioButton{Content=options[i].Item2+"   "+options[i].Item3,IsChecked=n==0,Margin=new(0,4,0,4),GroupName="buy"};option.Checked+=(_,_)=>picked=n;panel.Children.Add(option);}
   var email=new TextBox{Text=S.BillingEmail,Padding=new(6,4,6,4),Margin=new(0,4,0,10)};var emailLabel=Text(T("구매 내역을 받을 이메일","Email for your receipt"),12);emailLabel.Margin=new(0,12,0,0);panel.Children.Add(emailLabel);panel.Children.Add(email);
   var pay=Button(T("달러로 결제","Pay in USD"),()=>{},true);
