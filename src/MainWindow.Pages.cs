@@ -115,7 +115,7 @@ public sealed partial class MainWindow:Window{
    Row(T("AI 커서 디자인","AI cursor design"),SkinName(FindSkin(S.AgentSkin)),SkinImage(S.AgentSkin,32),()=>{S.Page="skins";Save();Render();})),14));
   p.Children.Add(Text(T("자동화 커서","Automation cursors"),15,false,FontWeights.SemiBold));
   foreach(var role in S.AutoRoles.ToList())p.Children.Add(Card(Row(role.Name,RankName(role.Rank)+(role.Apps.Count>0?" · "+string.Join(", ",role.Apps):""),SkinImage(role.SkinId,24),()=>EditRole(role)),12));
-  p.Children.Add(Buttons(Button(T("자동화 커서 추가","Add automation cursor"),()=>{var r=new AutoRole{Name=T($"자동화 {S.AutoRoles.Count+1}",$"Automation {S.AutoRoles.Count+1}"),SkinId=S.AgentSkin};S.AutoRoles.Add(r);EditRole(r);})));
+  p.Children.Add(Buttons(Button(T("자동화 커서 추가","Add automation cursor"),()=>{var r=new AutoRole{Name=T($"자동화 {S.AutoRoles.Count+1}",$"Automation {S.AutoRoles.Count+1}"),SkinId=S.AgentSkin};S.AutoRoles.Add(r);EditRole(r);Save();Render();})));
   p.Children.Add(SetupCheck(T("자동화 커서 모두 멈추기","Pause all automation cursors"),desk.Paused,v=>desk.Paused=v));
   p.Children.Add(Card(Column(Row(T("에이전트 API 주소","Agent API address"),null,new TextBox{Text=App.Server?.Address??"",IsReadOnly=true,MinWidth=260}),Row(T("열쇠","Token"),null,new TextBox{Text=App.Server?.Token??"",IsReadOnly=true,MinWidth=260}),Text(T("이 컴퓨터에서만 받습니다. 주소와 열쇠는 agent.json 에도 있습니다.","Local only. The address and token are also in agent.json."),12,true)),14));
   return p;

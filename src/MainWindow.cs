@@ -63,8 +63,7 @@ public sealed partial class MainWindow:Window{
    WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Brush("CanvasBrush")};
   var panel=new StackPanel{Margin=new(22)};int left=api.CreditsLeft;
   // The credit button is disabled while its request runs and turned back on in finally, so a
-  // double click cannot spend two credits. A null result leaves the dialog open and shows
-  // api.Hint.
+  // double click cannot spend two credits. A refused credit leaves the dialog open and says so.
   if(left>0){var creditStatus=Text("",12);var use=Button(T($"크레딧으로 열기 · 남은 {left}개",$"Use a credit · {left} left"),()=>{},true);use.IsEnabled=api.Base!=null;use.Click+=async(_,_)=>{use.IsEnabled=false;creditStatus.Text=T("크레딧으로 여는 중…","Opening with credit...");try{if(await api.Redeem(skin.Id)){S.UnlockedSkins=[.. S.UnlockedSkins,skin.Id];Save();await Flush();dialog.Close();MessageBox.Show(T("크레딧으로 열었습니다.","Unlocked with a credit."),Strings.Value.AppName);}else creditStatus.Text=T("크레딧을 쓰지 못했습니다.","Could not use a credit.");}catch(OperationCanceledException){}catch(Exception ex){creditStatus.Text=ex.Message;}finally{use.IsEnabled=api.Base!=null;}};panel.Children.Add(use);panel.Children.Add(creditStatus);}
   for(int i=0;i<options.Length;i++){int n=i;var option=new RadioButton{Content=options[i].Item2+"   "+options[i].Item3,IsChecked=n==0,Margin=new(0,4,0,4),GroupName="buy"};option.Checked+=(_,_)=>picked=n;panel.Children.Add(option);}
   var email=new TextBox{Text=S.BillingEmail,Padding=new(6,4,6,4),Margin=new(0,4,0,10)};var emailLabel=Text(T("구매 내역을 받을 이메일","Email for your receipt"),12);emailLabel.Margin=new(0,12,0,0);panel.Children.Add(emailLabel);panel.Children.Add(email);

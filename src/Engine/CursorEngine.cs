@@ -127,6 +127,9 @@ public sealed class CursorEngine
         down.Add(vk);
         if (Ctrl && Alt && Shortcut(vk))
         {
+            // 앞에 있는 창이 우리 것이면 단축키도 그 창에 닿는다 — 시작하기의 연습 단계가 그것을 받는다.
+            Native.GetWindowThreadProcessId(Native.GetForegroundWindow(), out var pid);
+            if (pid == Environment.ProcessId) return false;
             swallowedKeys.Add(vk);
             return true;
         }

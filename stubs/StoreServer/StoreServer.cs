@@ -70,7 +70,7 @@ public sealed class Store : IDisposable
                 {
                     "api/checkout" => Checkout(Field("item"), Field("email")),
                     "api/claim" => orders.TryGetValue(q["id"] ?? "", out var o) && o.Key == q["key"]
-                        ? o.Paid ? new { ok = true, status = "paid", license = Unsigned(o) } : new { ok = true, status = "pending", license = (string?)null }
+                        ? o.Paid ? new { ok = true, status = "paid", license = Unsigned(o) } : new { ok = true, status = "pending" }
                         : new { ok = false, why = "notFound" },
                     "api/restore" => orders.Values.Where(x => x.Paid && x.Email == Field("email")).ToList() is { Count: > 0 } paid
                                      && paid.Any(x => x.Id == Field("orderId") || Field("orderId") == "")
