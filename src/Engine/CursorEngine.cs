@@ -145,7 +145,8 @@ public sealed class CursorEngine
     private void TypeKey(Target t, Native.KBDLLHOOKSTRUCT k)
     {
         var vk = k.vkCode;
-        if (vk is >= 'A' and <= 'Z' && !Ctrl && !Alt)
+        if (Ctrl || Alt) return; // 조합 글쇠는 글자가 아니다
+        if (vk is >= 'A' and <= 'Z')
         {
             if (!Korean)
             {
@@ -157,10 +158,11 @@ public sealed class CursorEngine
             Injector.Type(t, text);
             return;
         }
-        composer.End();
         var s = Native.CharOf(vk, k.scanCode, Shift);
+        if (s.Length == 0) return; // Shift 같은 글쇠 — 음절은 이어진다
+        composer.End();
         if (s == "\b") Injector.Backspace(t);
-        else if (s.Length > 0 && !char.IsControl(s[0]) || s is "\r" or "\t") Injector.Type(t, s);
+        else if (!char.IsControl(s[0]) || s is "\r" or "\t") Injector.Type(t, s);
     }
 
     /// Ctrl+Alt 와 함께: M 부르기/돌려보내기, N 커서 추가, 1~9 고르기, Backspace 지우기; AI 를 묻는 중이면 Enter 허용, Esc 막기.
