@@ -71,7 +71,7 @@ public sealed class StoreApi(AppStore store)
     public async Task<(string Order, string PollToken, string Checkout)> Checkout(string item, string email, CancellationToken ct)
     {
         store.State.BillingEmail = email;
-        return await Checkout(item);
+        return await Checkout(item).WaitAsync(ct);
     }
 
     /// 결제가 닿을 때까지 두고 본다. 들어온 다짐판은 넣고 그 본문을, 없으면 null.
