@@ -14,7 +14,7 @@ public sealed class App:Application{
   var store=new AppStore();var s=store.State;var engine=new CursorEngine(store);engine.ConfigureAi(s.AiMode,s.AiSeconds,s.AiTimeoutAllows);engine.Start();app.Exit+=(_,_)=>engine.Stop();
   var desk=new AutoDesk(engine,store,app.Dispatcher);desk.Sync();Server=new AgentServer(desk,app.Dispatcher);Server.Start();
   if(args.Contains("--selftest")){app.ShutdownMode=ShutdownMode.OnExplicitShutdown;app.Startup+=(_,_)=>SelfTest.Run(app.Dispatcher,args);app.Run();}
-  else{app.ShutdownMode=ShutdownMode.OnMainWindowClose;app.Run(new MainWindow(store,engine,desk));}
+  else{app.ShutdownMode=ShutdownMode.OnMainWindowClose;var main=new MainWindow(store,engine,desk);app.MainWindow=main;app.Run(main);}
  }
  public static void Log(string text){lock(logLock){Directory.CreateDirectory(AppStore.Folder);File.AppendAllText(Path.Combine(AppStore.Folder,"log.txt"),$"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {text}{Environment.NewLine}");}}
 }

@@ -20,8 +20,8 @@ public sealed partial class MainWindow:Window{
  public MainWindow(AppStore store,CursorEngine engine,AutoDesk desk){
   this.store=store;this.engine=engine;this.desk=desk;Width=980;Height=700;MinWidth=760;FontFamily=new Media.FontFamily("Segoe UI, Malgun Gothic");SetResourceReference(BackgroundProperty,"CanvasBrush");
   saveTimer.Tick+=(_,_)=>Flush();engine.Changed+=Render;Closing+=(_,_)=>Flush();
-  // The install preview runs once, on first start; then the store is asked for an update.
-  ContentRendered+=async(_,_)=>{if(!S.OnboardingCompleted)ShowInstall();await CheckUpdate();};Render();
+  // Once, when the window first shows: the install preview on first start, then the store is asked for an update.
+  EventHandler? shown=null;ContentRendered+=shown=async(_,_)=>{ContentRendered-=shown;if(!S.OnboardingCompleted)ShowInstall();await CheckUpdate();};Render();
  }
  string T(string ko,string en)=>S.Language=="en"?en:ko;
  // Settings changes are gathered for a moment, so a slider drag writes once. Flush writes them and hands the
@@ -64,8 +64,8 @@ public sealed partial class MainWindow:Window{
   var heading=Text(title,24,false,FontWeights.SemiBold);var sub=Text(subtitle,13,true);sub.Margin=new(0,6,0,20);var body=new StackPanel{MinHeight=260};buttons.HorizontalAlignment=HorizontalAlignment.Right;buttons.Margin=new(0,20,0,0);
   var root=Column(head,heading,sub,body,buttons);root.Margin=new(28,22,28,22);dialog.Content=root;return body;
  }
- void ShowInstall(){var s=new InstallSteps{window=this,dialog=Dialog(T("멀티 커서 설치","Multi Cursor Setup"),600),timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(80)},target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","MultiCursor"),desktopShortcut=true};s.timer.Tick+=s.pp;s.dialog.Closing+=s.pq;s.pi();s.dialog.ShowDialog();if(s.openOnboarding)ShowOnboarding();}
- void ShowOnboarding(){if(S.Cursors.Count==0)return;var o=new bv{pr=this,original=Selected,draftName=Selected.Name!,draftSkin=Selected.SkinId,draftSize=Selected.Size,launchAtLogin=S.LaunchAtLoginPreference,dialog=Dialog(T("멀티 커서 시작하기","Get started with Multi Cursor"),600)};o.dialog.KeyDown+=o.qd;o.pw();o.dialog.ShowDialog();if(o.committed){Save();Render();}}
+ void ShowInstall(){var s=new InstallSteps{window=this,dialog=Dialog(T("멀티 커서 설치","Multi Cursor Setup"),600),timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(80)},target=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","MultiCursor"),desktopShortcut=true};s.timer.Tick+=s.pp;s.dialog.Closing+=s.pq;s.pi();s.dialog.ShowDialog();if(s.openOnboarding)ShowOnboarding(s.launchAtLogin);}
+ void ShowOnboarding(bool launchAtLogin){if(S.Cursors.Count==0)return;var o=new bv{pr=this,original=Selected,draftName=Selected.Name!,draftSkin=Selected.SkinId,draftSize=Selected.Size,launchAtLogin=launchAtLogin,dialog=Dialog(T("멀티 커서 시작하기","Get started with Multi Cursor"),600)};o.dialog.KeyDown+=o.qd;o.pw();o.dialog.ShowDialog();if(o.committed){Save();Render();}}
  void EditRole(AutoRole role){
   var e=new RoleEditor{window=this,role=role,rank=role.Rank,ranks=["lead","assist","watch"],click=role.CanClick,type=role.CanType,scroll=role.CanScroll,monitors=Native.Monitors(),dialog=Dialog(T("자동화 커서","Automation cursor"),460),name=new TextBox{Text=role.Name,Padding=new(6,4,6,4),Margin=new(0,4,0,10)},apps=new TextBox{Text=string.Join(", ",role.Apps),Padding=new(6,4,6,4),Margin=new(0,4,0,10)},help=Text("",12,true)};
   e.monitor=e.monitors.FindIndex(e.IsRoleDisplay)+1;var b=DialogBody(e.dialog);b.Children.Add(Text(T("이름","Name"),12));b.Children.Add(e.name);
@@ -115,7 +115,7 @@ public sealed partial class MainWindow:Window{
    Row(T("AI 커서 디자인","AI cursor design"),SkinName(FindSkin(S.AgentSkin)),SkinImage(S.AgentSkin,32),()=>{S.Page="skins";Save();Render();})),14));
   p.Children.Add(Text(T("자동화 커서","Automation cursors"),15,false,FontWeights.SemiBold));
   foreach(var role in S.AutoRoles.ToList())p.Children.Add(Card(Row(role.Name,RankName(role.Rank)+(role.Apps.Count>0?" · "+string.Join(", ",role.Apps):""),SkinImage(role.SkinId,24),()=>EditRole(role)),12));
-  p.Children.Add(Buttons(Button(T("자동화 커서 추가","Add automation cursor"),()=>{var r=new AutoRole{Name=T($"자동화 {S.AutoRoles.Count+1}",$"Automation {S.AutoRoles.Count+1}"),SkinId=S.AgentSkin};S.AutoRoles.Add(r);EditRole(r);Save();Render();})));
+  p.Children.Add(Buttons(Button(T("자동화 커서 추가","Add automation cursor"),()=>{var n=Enumerable.Range(1,S.AutoRoles.Count+1).First(i=>S.AutoRoles.All(x=>x.Name!=T($"자동화 {i}",$"Automation {i}")));var r=new AutoRole{Name=T($"자동화 {n}",$"Automation {n}"),SkinId=S.AgentSkin};S.AutoRoles.Add(r);EditRole(r);Save();Render();})));
   p.Children.Add(SetupCheck(T("자동화 커서 모두 멈추기","Pause all automation cursors"),desk.Paused,v=>desk.Paused=v));
   p.Children.Add(Card(Column(Row(T("에이전트 API 주소","Agent API address"),null,new TextBox{Text=App.Server?.Address??"",IsReadOnly=true,MinWidth=260}),Row(T("열쇠","Token"),null,new TextBox{Text=App.Server?.Token??"",IsReadOnly=true,MinWidth=260}),Text(T("이 컴퓨터에서만 받습니다. 주소와 열쇠는 agent.json 에도 있습니다.","Local only. The address and token are also in agent.json."),12,true)),14));
   return p;
@@ -123,7 +123,7 @@ public sealed partial class MainWindow:Window{
  StackPanel SettingsPage(){
   var p=PageHead(T("설정","Settings"),T("이 기기에만 저장됩니다.","Saved on this device only."));
   p.Children.Add(Card(Column(Row(T("언어","Language"),null,Choice(new[]{"한국어","English"},S.Language=="en"?1:0,i=>{S.Language=i==1?"en":"ko";Save();Render();},150)),SetupCheck(T("움직임 줄이기","Reduce motion"),S.ReduceMotion,v=>{S.ReduceMotion=v;Save();}),
-   SetupCheck(T("Windows 로그인 시 실행 · 선호도만 저장","Launch at Windows sign-in · saves a preference only"),S.LaunchAtLoginPreference,v=>{S.LaunchAtLoginPreference=v;Save();}),Row(T("시작하기","Getting started"),T("안내를 다시 봅니다","Take the tour again"),Button(T("열기","Open"),ShowOnboarding))),14));
+   SetupCheck(T("Windows 로그인 시 실행 · 선호도만 저장","Launch at Windows sign-in · saves a preference only"),S.LaunchAtLoginPreference,v=>{S.LaunchAtLoginPreference=v;Save();}),Row(T("시작하기","Getting started"),T("안내를 다시 봅니다","Take the tour again"),Button(T("열기","Open"),()=>ShowOnboarding(S.LaunchAtLoginPreference)))),14));
   return p;
  }
 }

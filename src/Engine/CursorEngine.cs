@@ -124,7 +124,7 @@ public sealed class CursorEngine
             down.Remove(vk);
             return swallowedKeys.Remove(vk);
         }
-        down.Add(vk);
+        if (!down.Add(vk) && Ctrl && Alt) return swallowedKeys.Contains(vk); // 누르고 있어 되풀이되는 글쇠: 단축키는 한 번만
         if (Ctrl && Alt && Shortcut(vk))
         {
             // 앞에 있는 창이 우리 것이면 단축키도 그 창에 닿는다 — 시작하기의 연습 단계가 그것을 받는다.
@@ -165,7 +165,7 @@ public sealed class CursorEngine
         else if (!char.IsControl(s[0]) || s is "\r" or "\t") Injector.Type(t, s);
     }
 
-    /// Ctrl+Alt 와 함께: M 부르기/돌려보내기, N 커서 추가, 1~9 고르기, Backspace 지우기; AI 를 묻는 중이면 Enter 허용, Esc 막기.
+    /// Ctrl+Alt 와 함께: M 부르기/돌려보내기, N 커서 추가, 1~9 고르기, Backspace 지우기; 묻는 창이 열려 있거나 AI 를 묻는 중이면 Enter 허용, Esc 막기.
     private bool Shortcut(uint vk)
     {
         switch (vk)
@@ -174,6 +174,9 @@ public sealed class CursorEngine
             case 'N': AddCursor(); break;
             case >= '1' and <= '9': if (vk - '1' < Cursors.Count) Active = Cursors[(int)(vk - '1')]; break;
             case VK_BACK: RemoveActive(); break;
+            case VK_RETURN or VK_ESCAPE when System.Windows.Application.Current.Windows.OfType<AgentPrompt>().LastOrDefault() is { } open:
+                open.Finish(vk == VK_RETURN ? AgentPrompt.Answer.Allow : AgentPrompt.Answer.Block5);
+                break;
             case VK_RETURN when AiPending: AnswerAi(AgentPrompt.Answer.Allow); break;
             case VK_ESCAPE when AiPending: AnswerAi(AgentPrompt.Answer.Block5); break;
             default: return false;
@@ -285,6 +288,7 @@ public sealed class CursorEngine
                 aiOverlay.Show();
             }
             aiOverlay.MoveTo(x, y);
+            if (Summoned && kind == "move") anchor = new Native.POINT(x, y); // 사람의 움직임은 AI 가 둔 자리부터 잰다
         }
         return blocked;
     }
