@@ -87,7 +87,7 @@ public sealed class AgentServer(AutoDesk desk, Dispatcher ui)
         }
         if (r.Method == "POST" && r.Path == "/v1/act")
         {
-            try { return desk.Perform(JsonDocument.Parse(r.Body).RootElement); }
+            try { using var request = JsonDocument.Parse(r.Body); return desk.Perform(request.RootElement); }
             catch (Exception e) when (e is JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
             { return (400, new { why = "badRequest" }); }
         }

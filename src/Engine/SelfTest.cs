@@ -283,8 +283,10 @@ public static partial class SelfTest
 
         string Agent(string json)
         {
-            var (status, body) = desk.Perform(JsonDocument.Parse(json).RootElement);
-            var d = JsonDocument.Parse(JsonSerializer.Serialize(body)).RootElement;
+            using var request = JsonDocument.Parse(json);
+            var (status, body) = desk.Perform(request.RootElement);
+            using var reply = JsonDocument.Parse(JsonSerializer.Serialize(body));
+            var d = reply.RootElement;
             // A non-200 reply is expected to carry a "why" string; that reason is what the checks
             // compare.
             return status == 200 ? "ok" : d.GetProperty("why").GetString() ?? "";
