@@ -20,67 +20,67 @@ public sealed partial class MainWindow : Window
         /// Rebuilds the whole installer page for the current step (0 to 3). Every step change
         /// reassigns step and calls this again, so controls are recreated rather than updated.
         /// </summary>
-        internal void pi()
+        internal void ShowStep()
         {
-            var steps = new[] { ph.T("환영합니다", "Welcome"), ph.T("설치 옵션", "Installation options"), ph.T("설치 진행", "Installation progress"), ph.T("완료", "Complete") };
-            var stepLabel = ph.T($"{step+1}/4단계 · {steps[step]}", $"Step {step+1} of 4 · {steps[step]}");
+            var steps = new[] { window.T("환영합니다", "Welcome"), window.T("설치 옵션", "Installation options"), window.T("설치 진행", "Installation progress"), window.T("완료", "Complete") };
+            var stepLabel = window.T($"{step+1}/4단계 · {steps[step]}", $"Step {step+1} of 4 · {steps[step]}");
             // Back is wired only for step 1. On steps 2 and 3 going back would bypass or repeat
             // the simulated progress.
-            var back=ph.Button(ph.T("뒤로","Back"),()=>{if(step==1){step=0;pi();}},false); back.IsEnabled=step==1;
-            var cancel=ph.Button(step==3?ph.T("닫기","Close"):ph.T("취소","Cancel"),()=>dialog.Close(),false);
-            // The step 1 to 2 transition resets progress to 0 and sets installing before pi()
+            var back=window.Button(window.T("뒤로","Back"),()=>{if(step==1){step=0;ShowStep();}},false); back.IsEnabled=step==1;
+            var cancel=window.Button(step==3?window.T("닫기","Close"):window.T("취소","Cancel"),()=>dialog.Close(),false);
+            // The step 1 to 2 transition resets progress to 0 and sets installing before ShowStep()
             // rebuilds the page, so the new progress controls start at 0 and the closing handler
             // knows to confirm. The timer starts only after the controls exist. The primary button
             // is disabled on step 2 so the simulation cannot be skipped; step 3 is reached only
             // from the timer.
-            var primary=ph.Button(step==1 ? ph.T("설치 미리보기","Preview installation") : step==3 ? ph.T("앱 열기","Open app") : ph.T("다음","Next"),()=>{ if(step==0){step=1;pi();} else if(step==1){step=2;progress=0;installing=true;pi();timer.Start();} else if(step==3){openOnboarding=true;dialog.Close();}},true); primary.IsEnabled=step!=2;
-            var buttons=step==0?ph.Buttons(cancel,primary):step==1?ph.Buttons(back,cancel,primary):step==2?ph.Buttons(cancel):ph.Buttons(cancel,primary);
-            var (title,subtitle)=step switch { 0=>(ph.T("멀티 커서를 만나보세요","Meet Multi Cursor"),ph.T("나만의 커서를 위한 작은 시작. Windows에 익숙한 설정으로 준비하세요.","A small start for your own cursors. Set up in a familiar Windows window.")), 1=>(ph.T("원하는 방식으로 설치하세요","Set it up your way"),ph.T("현재 사용자 계정에 설치하는 화면을 미리 확인합니다.","Preview installation options for the current user account.")), 2=>(ph.T("설치를 미리 보고 있어요","Previewing installation"),ph.T("아래 진행 상태는 시뮬레이션입니다. 실제로 설치하지 않습니다.","The progress below is simulated. Nothing is actually installed.")), _=>(ph.T("설치 미리보기가 완료됐어요","Setup preview complete"),ph.T("이제 앱을 열어 첫 커서와 기본 설정을 준비해 보세요.","Open the app to choose your first cursor and preferences."))};
-            var frame=ph.SetupFrame(dialog,title,subtitle,stepLabel,pi,buttons,true);
+            var primary=window.Button(step==1 ? window.T("설치 미리보기","Preview installation") : step==3 ? window.T("앱 열기","Open app") : window.T("다음","Next"),()=>{ if(step==0){step=1;ShowStep();} else if(step==1){step=2;progress=0;installing=true;ShowStep();timer.Start();} else if(step==3){openOnboarding=true;dialog.Close();}},true); primary.IsEnabled=step!=2;
+            var buttons=step==0?window.Buttons(cancel,primary):step==1?window.Buttons(back,cancel,primary):step==2?window.Buttons(cancel):window.Buttons(cancel,primary);
+            var (title,subtitle)=step switch { 0=>(window.T("멀티 커서를 만나보세요","Meet Multi Cursor"),window.T("나만의 커서를 위한 작은 시작. Windows에 익숙한 설정으로 준비하세요.","A small start for your own cursors. Set up in a familiar Windows window.")), 1=>(window.T("원하는 방식으로 설치하세요","Set it up your way"),window.T("현재 사용자 계정에 설치하는 화면을 미리 확인합니다.","Preview installation options for the current user account.")), 2=>(window.T("설치를 미리 보고 있어요","Previewing installation"),window.T("아래 진행 상태는 시뮬레이션입니다. 실제로 설치하지 않습니다.","The progress below is simulated. Nothing is actually installed.")), _=>(window.T("설치 미리보기가 완료됐어요","Setup preview complete"),window.T("이제 앱을 열어 첫 커서와 기본 설정을 준비해 보세요.","Open the app to choose your first cursor and preferences."))};
+            var frame=window.SetupFrame(dialog,title,subtitle,stepLabel,ShowStep,buttons,true);
             if(step==0) {
-                frame.Children.Add(new System.Windows.Controls.Image{ Source=ph.AssetImage("logo.png"),Width=115,Height=115,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,0,0,21)});
-                frame.Children.Add(ph.Card(ph.Row(ph.T("나에게 맞는 커서","A cursor that feels like you"),ph.T($"{ph.store.Skins.Count}가지 디자인과 여러 커서의 움직임을 한곳에서",$"{ph.store.Skins.Count} designs and multiple cursor previews in one place"),ph.Text(ph.store.Skins.Count.ToString(),20,false,FontWeights.SemiBold)),17)); frame.Children.Add(ph.Text(ph.T("버전 0.2.0 시험판 · Windows 10/11 · 현재 사용자","Version 0.2.0 test · Windows 10/11 · Current user"),12,true));
+                frame.Children.Add(new System.Windows.Controls.Image{ Source=window.AssetImage("logo.png"),Width=115,Height=115,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,0,0,21)});
+                frame.Children.Add(window.Card(window.Row(window.T("나에게 맞는 커서","A cursor that feels like you"),window.T($"{window.store.Skins.Count}가지 디자인과 여러 커서의 움직임을 한곳에서",$"{window.store.Skins.Count} designs and multiple cursor previews in one place"),window.Text(window.store.Skins.Count.ToString(),20,false,FontWeights.SemiBold)),17)); frame.Children.Add(window.Text(window.T("버전 0.2.0 시험판 · Windows 10/11 · 현재 사용자","Version 0.2.0 test · Windows 10/11 · Current user"),12,true));
             } else if(step==1) {
-                frame.Children.Add(ph.Text(ph.T("설치 위치","Install location"),13,false,FontWeights.SemiBold));
+                frame.Children.Add(window.Text(window.T("설치 위치","Install location"),13,false,FontWeights.SemiBold));
                 var location=new TextBox{Text=target,IsReadOnly=true,Margin=new Thickness(0,9,7,7),TextWrapping=TextWrapping.Wrap};
-                AutomationProperties.SetName(location,ph.T("설치 위치 미리보기","Install location preview"));
+                AutomationProperties.SetName(location,window.T("설치 위치 미리보기","Install location preview"));
                 frame.Children.Add(location);
-                var locationNote=ph.Text(ph.T("현재 사용자만 사용 · 관리자 권한이 필요하지 않는 설치 위치","Current user only · An install location that does not require administrator rights"),12,true); locationNote.Margin=new Thickness(0,0,0,18); frame.Children.Add(locationNote);
-                frame.Children.Add(ph.Card(ph.Column(ph.SetupCheck(ph.T("바탕 화면에 바로가기 만들기","Create a desktop shortcut"),desktopShortcut,value=>desktopShortcut=value),ph.SetupCheck(ph.T("Windows 로그인 시 멀티 커서 실행","Launch Multi Cursor when I sign in to Windows"),launchAtLogin,value=>launchAtLogin=value)),17));
-                frame.Children.Add(ph.Text(ph.T("옵션은 설치 화면 체험에만 사용됩니다. 로그인 시 실행 선호도는 다음 시작하기 화면에서 완료할 때 저장됩니다.","These options are used only for this setup preview. The launch-at-login preference is saved when you finish the next getting-started flow."),12,true));
+                var locationNote=window.Text(window.T("현재 사용자만 사용 · 관리자 권한이 필요하지 않는 설치 위치","Current user only · An install location that does not require administrator rights"),12,true); locationNote.Margin=new Thickness(0,0,0,18); frame.Children.Add(locationNote);
+                frame.Children.Add(window.Card(window.Column(window.SetupCheck(window.T("바탕 화면에 바로가기 만들기","Create a desktop shortcut"),desktopShortcut,value=>desktopShortcut=value),window.SetupCheck(window.T("Windows 로그인 시 멀티 커서 실행","Launch Multi Cursor when I sign in to Windows"),launchAtLogin,value=>launchAtLogin=value)),17));
+                frame.Children.Add(window.Text(window.T("옵션은 설치 화면 체험에만 사용됩니다. 로그인 시 실행 선호도는 다음 시작하기 화면에서 완료할 때 저장됩니다.","These options are used only for this setup preview. The launch-at-login preference is saved when you finish the next getting-started flow."),12,true));
             } else if(step==2) {
                 // These fields are reassigned on each step 2 rebuild. UpdateProgress writes to
                 // whatever instances are current and skips any still null.
-                progressText=ph.Text(ph.T($"{progress}% 완료",$"{progress}% complete"),18,false,FontWeights.SemiBold); progressText.Margin=new Thickness(0,15,0,16); frame.Children.Add(progressText);
-                progressControl=new ProgressBar{Minimum=0,Maximum=100,Value=progress,Height=6,Foreground=ph.Brush("AccentBrush"),Background=ph.Brush("StrokeBrush"),Margin=new Thickness(0,0,7,17)}; frame.Children.Add(progressControl);
-                progressDetail=ph.Text("",13,true); frame.Children.Add(progressDetail);
-                var progressNote=ph.Text(ph.T("실제 파일이나 Windows 설정은 변경되지 않습니다. 취소하면 이 미리보기만 종료됩니다.","No actual files or Windows settings are changed. Cancel closes only this preview."),12,true); progressNote.Margin=new Thickness(0,32,0,0); frame.Children.Add(progressNote);
+                progressText=window.Text(window.T($"{progress}% 완료",$"{progress}% complete"),18,false,FontWeights.SemiBold); progressText.Margin=new Thickness(0,15,0,16); frame.Children.Add(progressText);
+                progressControl=new ProgressBar{Minimum=0,Maximum=100,Value=progress,Height=6,Foreground=window.Brush("AccentBrush"),Background=window.Brush("StrokeBrush"),Margin=new Thickness(0,0,7,17)}; frame.Children.Add(progressControl);
+                progressDetail=window.Text("",13,true); frame.Children.Add(progressDetail);
+                var progressNote=window.Text(window.T("실제 파일이나 Windows 설정은 변경되지 않습니다. 취소하면 이 미리보기만 종료됩니다.","No actual files or Windows settings are changed. Cancel closes only this preview."),12,true); progressNote.Margin=new Thickness(0,32,0,0); frame.Children.Add(progressNote);
                 UpdateProgress();
             } else {
-                frame.Children.Add(ph.Card(ph.Row(ph.T("미리보기 준비 완료","Preview is ready"),ph.T("실제 설치를 수행하지 않았습니다","No actual installation was performed"),ph.Text("✓",28,false,FontWeights.SemiBold)),22));
-                frame.Children.Add(ph.Card(ph.Row(ph.T("설치 위치","Install location"),target,ph.Text(ph.T("미리보기","Preview"),12,true)),16));
-                frame.Children.Add(ph.Card(ph.Row(ph.T("바탕 화면 바로가기","Desktop shortcut"),ph.T("선택 결과만 표시합니다","Shows your preview selection only"),ph.Text(desktopShortcut?ph.T("선택함","Selected"):ph.T("선택 안 함","Not selected"),12,false)),16));
-                frame.Children.Add(ph.Text(ph.T("‘앱 열기’를 선택하면 권한 안내와 첫 커서 설정이 이어집니다.","Choose Open app to continue to permissions and first-cursor setup."),12,true));
+                frame.Children.Add(window.Card(window.Row(window.T("미리보기 준비 완료","Preview is ready"),window.T("실제 설치를 수행하지 않았습니다","No actual installation was performed"),window.Text("✓",28,false,FontWeights.SemiBold)),22));
+                frame.Children.Add(window.Card(window.Row(window.T("설치 위치","Install location"),target,window.Text(window.T("미리보기","Preview"),12,true)),16));
+                frame.Children.Add(window.Card(window.Row(window.T("바탕 화면 바로가기","Desktop shortcut"),window.T("선택 결과만 표시합니다","Shows your preview selection only"),window.Text(desktopShortcut?window.T("선택함","Selected"):window.T("선택 안 함","Not selected"),12,false)),16));
+                frame.Children.Add(window.Text(window.T("‘앱 열기’를 선택하면 권한 안내와 첫 커서 설정이 이어집니다.","Choose Open app to continue to permissions and first-cursor setup."),12,true));
             }
         }
         /// <summary>
         /// The detail text changes below 35 and below 75, giving three phases: 0 to 34, 35 to 74,
         /// and 75 to 100.
         /// </summary>
-        internal void UpdateProgress(){ if(progressControl!=null)progressControl.Value=progress; if(progressText!=null)progressText.Text=ph.T($"{progress}% 완료",$"{progress}% complete"); if(progressDetail!=null)progressDetail.Text=progress<35?ph.T("파일 준비 단계를 시뮬레이션하는 중…","Simulating file preparation…"):progress<75?ph.T("앱 구성 단계를 시뮬레이션하는 중…","Simulating app configuration…"):ph.T("마무리 단계를 시뮬레이션하는 중…","Simulating the final setup step…"); }
+        internal void UpdateProgress(){ if(progressControl!=null)progressControl.Value=progress; if(progressText!=null)progressText.Text=window.T($"{progress}% 완료",$"{progress}% complete"); if(progressDetail!=null)progressDetail.Text=progress<35?window.T("파일 준비 단계를 시뮬레이션하는 중…","Simulating file preparation…"):progress<75?window.T("앱 구성 단계를 시뮬레이션하는 중…","Simulating app configuration…"):window.T("마무리 단계를 시뮬레이션하는 중…","Simulating the final setup step…"); }
         /// <summary>
         /// Runs on each timer tick. With ReduceMotion it advances 8 per tick, otherwise 2; Math.Min
         /// caps it at 100 (for example 96+8 gives 100, not 104). The equality test only holds
         /// because of that cap, and step 3 is reached only once progress hits exactly 100.
         /// </summary>
-        internal void pp(object? a, EventArgs b){progress=Math.Min(100,progress+(ph.S.ReduceMotion?8:2));UpdateProgress();if(progress==100){timer.Stop();installing=false;step=3;pi();}}
+        internal void Tick(object? sender, EventArgs e){progress=Math.Min(100,progress+(window.S.ReduceMotion?8:2));UpdateProgress();if(progress==100){timer.Stop();installing=false;step=3;ShowStep();}}
         /// <summary>
         /// Closing handler for the installer dialog. The timer is stopped before the confirm prompt
         /// so progress cannot finish and move to step 3 while the question is open. If the user
         /// declines, the close is cancelled and the timer restarts. Otherwise the timer is stopped
         /// and installing is cleared on every close path.
         /// </summary>
-        internal void pq(object? a, System.ComponentModel.CancelEventArgs e){if(installing){timer.Stop();if(!ph.SetupMessage(dialog,ph.T("설치 미리보기 취소","Cancel setup preview"),ph.T("설치 미리보기를 취소할까요? 실제 파일이나 설정은 변경되지 않았습니다.","Cancel the setup preview? No actual files or settings have been changed."),true)){e.Cancel=true;timer.Start();return;}}timer.Stop();installing=false;}
+        internal void ConfirmClose(object? sender, System.ComponentModel.CancelEventArgs e){if(installing){timer.Stop();if(!window.SetupMessage(dialog,window.T("설치 미리보기 취소","Cancel setup preview"),window.T("설치 미리보기를 취소할까요? 실제 파일이나 설정은 변경되지 않았습니다.","Cancel the setup preview? No actual files or settings have been changed."),true)){e.Cancel=true;timer.Start();return;}}timer.Stop();installing=false;}
     }
 
     private sealed class bv
